@@ -462,6 +462,7 @@ namespace Velvitra.Setup
 
                 // schtasks exits nonzero when no such task exists. Run only logs that.
                 Run("schtasks.exe", "/Delete /TN \"" + Config.TaskName + "\" /F", log);
+                ScheduleUpdates(setup, log);
             }
             catch (Exception problem) { log("could not register: " + problem.Message); }
         }
