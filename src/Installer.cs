@@ -65,7 +65,7 @@ namespace Velvitra.Setup
         public static Release FindRelease(string[] sources, out string from, Action<string> log, int timeoutMs = 15000)
         {
             PrepareNetwork();
-            Exception firstProblem = null;
+            Exception lastProblem = null;
             foreach (string source in sources)
             {
                 try
@@ -89,12 +89,12 @@ namespace Velvitra.Setup
                 {
                     // Overwritten on each failure, so the final message carries the last source's
                     // error.
-                    firstProblem = problem;
+                    lastProblem = problem;
                     log("could not read " + source + ": " + problem.Message);
                 }
             }
             from = null;
-            throw new InvalidOperationException("Could not reach the Velvitra download. Check the internet connection and try again." + (firstProblem == null ? "" : " (" + firstProblem.Message + ")"));
+            throw new InvalidOperationException("Could not reach the Velvitra download. Check the internet connection and try again." + (lastProblem == null ? "" : " (" + lastProblem.Message + ")"));
         }
 
         // ------------------------------------------------------------------ trust
@@ -265,8 +265,8 @@ namespace Velvitra.Setup
                 if (!string.Equals(Sha256(package), rel.package.sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The download is damaged.");
 
                 report("Installing", 0.9);
-                string staging = Path.Combine(dir, "app-" + rel.version);
-                string build = staging + ".new";
+                string target = Path.Combine(dir, "app-" + rel.version);
+                string build = target + ".new";
                 // Clears files left by an interrupted run so they don't mix into this build.
                 SafeDelete(build);
                 Extract(package, build);
@@ -274,12 +274,12 @@ namespace Velvitra.Setup
                 // Directory.Move fails if the target exists, so a forced reinstall of the same
                 // version removes it first. SafeDelete ignores errors, so a folder that is in use
                 // makes the Move throw and the install fail.
-                SafeDelete(staging);
+                SafeDelete(target);
                 // The versioned folder appears only after extraction finished and the exe was
                 // found.
-                Directory.Move(build, staging);
+                Directory.Move(build, target);
 
-                result.ExePath = Path.Combine(staging, Config.AppExe);
+                result.ExePath = Path.Combine(target, Config.AppExe);
                 // The shortcuts and the uninstall entry point at this copy in dir, so it is put in
                 // place before Register.
                 CopySelf(dir, log);
@@ -301,9 +301,9 @@ namespace Velvitra.Setup
             {
                 result.Ok = false; result.Message = "Cancelled."; log("cancelled");
             }
-            catch (Exception oops)
+            catch (Exception problem)
             {
-                result.Ok = false; result.Message = oops.Message; log("failed: " + oops);
+                result.Ok = false; result.Message = problem.Message; log("failed: " + problem);
             }
             finally
             {
