@@ -256,10 +256,9 @@ namespace Velvitra.Setup
                 Download(url, package, rel.package.size, (done, total) => report("Downloading " + Config.ProductName + " " + rel.version, 0.05 + 0.8 * (total > 0 ? (double)done / total : 0)), ct, log);
 
                 report("Checking the download", 0.87);
-                FileInfo size = new FileInfo(package);
                 // The size check is skipped when the list gives no size (0). The hash check always
                 // runs.
-                if (rel.package.size > 0 && size.Length != rel.package.size) throw new InvalidDataException("The download is the wrong size.");
+                if (rel.package.size > 0 && new FileInfo(package).Length != rel.package.size) throw new InvalidDataException("The download is the wrong size.");
                 // Sha256 returns lowercase hex. Ignoring case lets an uppercase checksum in the
                 // list still match.
                 if (!string.Equals(Sha256(package), rel.package.sha256, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("The download is damaged.");
